@@ -1,0 +1,3 @@
+namespace FolderSight.App.Models;
+
+public sealed record FolderDescriptor(string FullPath, string Name, bool HasSubfolders, bool IsFile);

@@ -1,0 +1,3 @@
+namespace FolderSight.App.Models;
+
+public sealed record SearchResult(string Name, string FullPath);
