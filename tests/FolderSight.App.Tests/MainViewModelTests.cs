@@ -45,6 +45,8 @@ public sealed class MainViewModelTests : IDisposable
     private static IEnumerable<FolderNode> Descendants(FolderNode node) =>
         node.Children.SelectMany(c => Descendants(c).Prepend(c));
 
+    private static string Lines(params string[] lines) => string.Concat(lines.Select(l => l + Environment.NewLine));
+
     /// <summary>
     /// Completes when the debounced search has rebuilt its results, which it ends by raising
     /// HasSearchResults.
@@ -224,8 +226,6 @@ public sealed class MainViewModelTests : IDisposable
             "    - **Delta/**",
             "      - deep.md"), _viewModel.BuildMarkdownTree());
     }
-
-    private static string Lines(params string[] lines) => string.Concat(lines.Select(l => l + Environment.NewLine));
 
     [Fact]
     public async Task ScannerNeitherListsNorFollowsASymlinkedFolder()
