@@ -30,6 +30,9 @@ public sealed class MainViewModel : ObservableObject
     private int _totalProgress;
     private readonly List<FolderNode> _trackedNodes = new();
     private CancellationTokenSource _workCancellation = new();
+    // Counts root loads, so a load that a newer one has replaced leaves the busy flag, progress and
+    // status to it.
+    private int _loadGeneration;
     private string _statusMessage = "Pick a folder to visualize.";
     private string _searchText = string.Empty;
 
@@ -150,6 +153,7 @@ public sealed class MainViewModel : ObservableObject
         // fresh token.
         ResetCancellation();
         var token = _workCancellation.Token;
+        var generation = ++_loadGeneration;
         IsBusy = true;
         StatusMessage = $"Scanning {rootPath}...";
 
@@ -182,7 +186,11 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Scan cancelled.";
+            if (generation == _loadGeneration)
+            {
+                StatusMessage = "Scan cancelled.";
+            }
+
             _logger.Information("Folder scan for {Root} cancelled.", rootPath);
         }
         catch (Exception ex)
@@ -192,7 +200,12 @@ public sealed class MainViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (generation == _loadGeneration)
+            {
+                IsBusy = false;
+                TotalProgress = 0;
+                RaisePropertyChanged(nameof(HasProgress));
+            }
         }
     }
 
@@ -212,6 +225,7 @@ public sealed class MainViewModel : ObservableObject
 
         // Uses the current token, so ResetCancellation also stops loads started from the tree.
         var token = _workCancellation.Token;
+        var generation = _loadGeneration;
         node.IsLoading = true;
         StatusMessage = $"Loading {node.FullPath}...";
 
@@ -231,7 +245,11 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Scan cancelled.";
+            if (generation == _loadGeneration)
+            {
+                StatusMessage = "Scan cancelled.";
+            }
+
             _logger.Information("Load children cancelled for {Node}", node.FullPath);
         }
         catch (Exception ex)
@@ -522,11 +540,13 @@ public sealed class MainViewModel : ObservableObject
 
         while (queue.Count > 0)
         {
-            // Checked once per folder; a load already in progress finishes on its own token.
+            // Checked before and after each folder; a load already in progress finishes on its own
+            // token.
             token.ThrowIfCancellationRequested();
 
             var current = queue.Dequeue();
             await LoadChildrenAsync(current).ConfigureAwait(true);
+            token.ThrowIfCancellationRequested();
             current.IsExpanded = true;
             CurrentProgress++;
 

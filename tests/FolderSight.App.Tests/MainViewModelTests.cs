@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using FolderSight.App.Logging;
 using FolderSight.App.Models;
@@ -64,6 +65,30 @@ public sealed class MainViewModelTests : IDisposable
         return applied.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    /// <summary>
+    /// The real scanner, except that listing a held path first reports it in Entered and then waits
+    /// until that path's gate is opened.
+    /// </summary>
+    private sealed class HeldScanner : IFolderScanner
+    {
+        private readonly FolderScanner _scanner = new();
+
+        public Dictionary<string, TaskCompletionSource> Held { get; } = new();
+
+        public TaskCompletionSource Entered { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public async Task<IReadOnlyList<FolderDescriptor>> GetChildFoldersAsync(string path, CancellationToken cancellationToken)
+        {
+            if (Held.TryGetValue(path, out var gate))
+            {
+                Entered.TrySetResult();
+                await gate.Task;
+            }
+
+            return await _scanner.GetChildFoldersAsync(path, cancellationToken);
+        }
+    }
+
     [Fact]
     public async Task LoadRootExpandsTheWholeTreeSortedByNameAndIgnoresAMissingFolder()
     {
@@ -83,6 +108,33 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal("Folder not found.", _viewModel.StatusMessage);
         Assert.Same(root, Root);
         Assert.Equal(new[] { _root }, _viewModel.PathQueue);
+    }
+
+    [Fact]
+    public async Task ALoadReplacedByANewerOneLeavesBusyFlagAndStatusToIt()
+    {
+        var scanner = new HeldScanner();
+        var viewModel = new MainViewModel(scanner);
+        var beta = new TaskCompletionSource();
+        var charlie = new TaskCompletionSource();
+        scanner.Held[Path.Combine(_root, "Beta")] = beta;
+        scanner.Held[Path.Combine(_root, "Charlie")] = charlie;
+
+        var first = viewModel.LoadRootAsync(_root);
+        await scanner.Entered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var second = viewModel.LoadRootAsync(Path.Combine(_root, "Charlie"));
+        beta.SetResult();
+        await first;
+
+        Assert.True(viewModel.IsBusy);
+        Assert.Equal($"Scanning {Path.Combine(_root, "Charlie")}...", viewModel.StatusMessage);
+
+        charlie.SetResult();
+        await second;
+
+        Assert.False(viewModel.IsBusy);
+        Assert.False(viewModel.HasProgress);
+        Assert.Equal("All folders expanded.", viewModel.StatusMessage);
     }
 
     [Fact]
