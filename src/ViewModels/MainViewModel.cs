@@ -285,6 +285,7 @@ public sealed class MainViewModel : ObservableObject
         _trackedNodes.Clear();
         _nodesLoaded = 0;
         SearchResults.Clear();
+        RaisePropertyChanged(nameof(HasSearchResults));
         RaisePropertyChanged(nameof(TotalNodesLoaded));
         _activeRootPath = null;
         SelectedNode = null;
