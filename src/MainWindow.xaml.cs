@@ -9,14 +9,9 @@ using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using DialogResult = System.Windows.Forms.DialogResult;
-using FormsProgressBar = System.Windows.Forms.ProgressBar;
-using WinFormsLabel = System.Windows.Forms.Label;
 using System.Windows.Controls;
 using CommandButton = System.Windows.Controls.Button;
-using System.Windows.Threading;
 using System.Text;
-using System.IO;
 using System.Diagnostics;
 
 namespace FolderSight.App;

@@ -12,7 +12,6 @@ using FolderSight.App.Logging;
 using FolderSight.App.Models;
 using FolderSight.App.Services;
 using Serilog;
-using Serilog.Events;
 
 namespace FolderSight.App.ViewModels;
 
