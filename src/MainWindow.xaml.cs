@@ -10,7 +10,6 @@ using MessageBox = System.Windows.MessageBox;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using System.Windows.Controls;
-using CommandButton = System.Windows.Controls.Button;
 using System.Text;
 using System.Diagnostics;
 
@@ -198,7 +197,7 @@ public partial class MainWindow : Window
 
     private async void BreadcrumbClick(object sender, RoutedEventArgs e)
     {
-        if (sender is CommandButton button && button.Tag is BreadcrumbSegment segment)
+        if (sender is Button button && button.Tag is BreadcrumbSegment segment)
         {
             await _viewModel.NavigateToBreadcrumbAsync(segment);
         }
